@@ -198,9 +198,8 @@ public class Block : MonoBehaviour
             child.sortingOrder = 0;
         }
 
-        // InGameArea reads the ghost's current position, so it sees the position left by the
-        // previous frame's UpdateGhostPosition call.
-        if (InGameArea() && UpdateGhostPosition())
+        // The ghost is moved to the spot under the pointer at release before InGameArea reads it.
+        if (UpdateGhostPosition() && InGameArea())
         {
             UpdateGhostPosition();
             transform.position = ghostBlock.transform.position;
@@ -208,14 +207,8 @@ public class Block : MonoBehaviour
             // Spawn new block for the player
             linkedPlayer.SpawnBlock(linkedPlayer.NewBlockVectors(), spawnPoint);
 
-            // Colour channels are truncated rather than rounded, so 0.999 becomes 254.
-            Color32 convertedColor = new Color32()
-            {
-                r = (byte)(color.r * 255f),
-                g = (byte)(color.g * 255f),
-                b = (byte)(color.b * 255f),
-                a = (byte)(color.a * 255f)
-            };
+            // Unity's Color to Color32 conversion rounds each channel.
+            Color32 convertedColor = color;
 
             // Sends localPosition, not world position; the server adds it to each point in world
             // space, so the two only match while the parent sits at the origin with unit scale.
