@@ -13,6 +13,7 @@ public static class Program
 {
     // Each palette colour of Player's as a letter: upper case, lower case for the half-transparent ghost.
     const string Letters = "ROYGCM";
+    static readonly string[] Texts = { "Score", "Combo", "Combo Value" };
 
     // What the scene and the prefabs hold; the tests start the game through this too.
     public static void Setup()
@@ -25,7 +26,7 @@ public static class Program
             new Vector3(-4f, -4f), new Vector3(4f, -4f), new Vector3(4f, 4f), new Vector3(-4f, 4f), new Vector3(-4f, -4f)
         });
         new GameObject("PlacedBlockHolder");
-        foreach (string text in new[] { "Score", "Combo", "Combo Value" }) new GameObject(text).AddComponent<TextMeshProUGUI>();
+        foreach (string text in Texts) new GameObject(text).AddComponent<TextMeshProUGUI>();
 
         GameObject networkCell = Engine.Prefab("Network Block");
         networkCell.tag = "Network Block";
@@ -93,6 +94,6 @@ public static class Program
             }
             Console.WriteLine(line.ToString().TrimEnd());
         }
-        Console.WriteLine(string.Join(" | ", new[] { "Score", "Combo", "Combo Value" }.Select(text => GameObject.Find(text).GetComponent<TextMeshProUGUI>().text)));
+        Console.WriteLine(string.Join(" | ", Texts.Select(text => GameObject.Find(text).GetComponent<TextMeshProUGUI>().text)));
     }
 }

@@ -223,8 +223,13 @@ namespace UnityEngine
             get => parent == null ? localPosition : parent.position + Vector3.Scale(parent.lossyScale, localPosition);
             set
             {
-                Vector3 local = parent == null ? value : value - parent.position;
-                localPosition = parent == null ? local : new Vector3(local.x / parent.lossyScale.x, local.y / parent.lossyScale.y, local.z / parent.lossyScale.z);
+                if (parent == null)
+                {
+                    localPosition = value;
+                    return;
+                }
+                Vector3 local = value - parent.position, scale = parent.lossyScale;
+                localPosition = new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
             }
         }
 
