@@ -222,6 +222,7 @@ public class GameArea : NetworkBehaviour
         float lastXValue = 0f;
         List<int> removeIndicesHorizontal = new List<int>();
         List<int> tempRemoveIndicesHorizontal = new List<int>();
+        List<Vector3> clearedPoints = new List<Vector3>();
 
         for (int i = 0; i < tempNetworkBlockPoints.Count; i++)
         {
@@ -253,6 +254,7 @@ public class GameArea : NetworkBehaviour
         {
             Destroy(blocks[i - num]);
             blocks.RemoveAt(i - num);
+            clearedPoints.Add(tempNetworkBlockPoints[i - num]);
             tempNetworkBlockPoints.RemoveAt(i - num);
             num++;
         }
@@ -260,7 +262,8 @@ public class GameArea : NetworkBehaviour
         tempRemoveIndicesHorizontal.Clear();
         points = 0;
 
-        // Same pass for equal y. Runs of the same y that reach the grid height are cleared.
+        // Same pass for equal y. Runs of the same y that reach the grid height, counting the cells
+        // that the columns above already cleared, are cleared.
         blocks.Sort((a, b) => b.transform.position.x.CompareTo(a.transform.position.x));
         blocks.Sort((a, b) => a.transform.position.y.CompareTo(b.transform.position.y));
         tempNetworkBlockPoints.Sort((a, b) => b.x.CompareTo(a.x));
@@ -282,7 +285,7 @@ public class GameArea : NetworkBehaviour
                 tempRemoveIndicesHorizontal.Add(i);
             }
 
-            if (Mathf.Approximately(points, bounds.height / spacing))
+            if (Mathf.Approximately(points + clearedPoints.Count(p => Mathf.Approximately(p.y, lastXValue)), bounds.height / spacing))
             {
                 removeIndicesHorizontal.AddRange(tempRemoveIndicesHorizontal);
                 wide++;

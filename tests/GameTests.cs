@@ -149,6 +149,18 @@ public class GameTests
     }
 
     [Fact]
+    public void RowAndColumnCompletedThroughOneCellAreBothCleared()
+    {
+        Place(Enumerable.Range(1, 7).SelectMany(i => new[] { new Vector3(i, 0f), new Vector3(0f, i) }));
+        Place(new[] { Vector3.zero });
+
+        Assert.Empty(Area.networkBlockPoints);
+        Assert.Empty(PlacedCells());
+        // 10, then 10 + round(1.1 x 2^1.125 x 15) = 10 + 36 for two lines.
+        Assert.Equal(56, Area.score.Value);
+    }
+
+    [Fact]
     public void ClearStartsACombo_FiveMissesSpendItsLife_TheSixthResetsIt()
     {
         Place(Enumerable.Range(0, 8).Select(i => new Vector3(i, 0f)));
