@@ -203,7 +203,7 @@ public class GameArea : NetworkBehaviour
     {
         if (!IsServer) return;
         List<Vector3> tempNetworkBlockPoints = new List<Vector3>();
-        int linesDestroyed = 0;
+        int cellCountBefore = 0;
 
         foreach(Vector3 point in networkBlockPoints)
         {
@@ -217,49 +217,49 @@ public class GameArea : NetworkBehaviour
         tempNetworkBlockPoints.Sort((a, b) => a.y.CompareTo(b.y));
         tempNetworkBlockPoints.Sort((a, b) => b.x.CompareTo(a.x));
 
-        int wide = 0;
+        int linesCleared = 0;
         int points = 0;
-        float lastXValue = 0f;
-        List<int> removeIndicesHorizontal = new List<int>();
-        List<int> tempRemoveIndicesHorizontal = new List<int>();
+        float lastValue = 0f;
+        List<int> removeIndices = new List<int>();
+        List<int> runIndices = new List<int>();
         List<Vector3> clearedPoints = new List<Vector3>();
 
         for (int i = 0; i < tempNetworkBlockPoints.Count; i++)
         {
-            if (Mathf.Approximately(tempNetworkBlockPoints[i].x, lastXValue))
+            if (Mathf.Approximately(tempNetworkBlockPoints[i].x, lastValue))
             {
                 points++;
-                tempRemoveIndicesHorizontal.Add(i);
+                runIndices.Add(i);
             }
             else
             {
-                tempRemoveIndicesHorizontal.Clear();
-                lastXValue = tempNetworkBlockPoints[i].x;
+                runIndices.Clear();
+                lastValue = tempNetworkBlockPoints[i].x;
                 points = 1;
-                tempRemoveIndicesHorizontal.Add(i);
+                runIndices.Add(i);
             }
 
             // A run is complete when its count equals the cells across the grid, such as width 8
             // with spacing 1 gives 8.
             if (Mathf.Approximately(points, bounds.width / spacing))
             {
-                removeIndicesHorizontal.AddRange(tempRemoveIndicesHorizontal);
-                wide++;
+                removeIndices.AddRange(runIndices);
+                linesCleared++;
             }
         }
-        int num = 0;
+        int removed = 0;
         // Indices are collected in ascending order, so each removal shifts later ones down by one;
-        // num corrects for this.
-        foreach (int i in removeIndicesHorizontal)
+        // removed corrects for this.
+        foreach (int i in removeIndices)
         {
-            Destroy(blocks[i - num]);
-            blocks.RemoveAt(i - num);
-            clearedPoints.Add(tempNetworkBlockPoints[i - num]);
-            tempNetworkBlockPoints.RemoveAt(i - num);
-            num++;
+            Destroy(blocks[i - removed]);
+            blocks.RemoveAt(i - removed);
+            clearedPoints.Add(tempNetworkBlockPoints[i - removed]);
+            tempNetworkBlockPoints.RemoveAt(i - removed);
+            removed++;
         }
-        removeIndicesHorizontal.Clear();
-        tempRemoveIndicesHorizontal.Clear();
+        removeIndices.Clear();
+        runIndices.Clear();
         points = 0;
 
         // Same pass for equal y. Runs of the same y that reach the grid height, counting the cells
@@ -272,39 +272,38 @@ public class GameArea : NetworkBehaviour
 
         for (int i = 0; i < tempNetworkBlockPoints.Count; i++)
         {
-            if (Mathf.Approximately(tempNetworkBlockPoints[i].y, lastXValue))
+            if (Mathf.Approximately(tempNetworkBlockPoints[i].y, lastValue))
             {
                 points++;
-                tempRemoveIndicesHorizontal.Add(i);
+                runIndices.Add(i);
             }
             else
             {
-                tempRemoveIndicesHorizontal.Clear();
-                lastXValue = tempNetworkBlockPoints[i].y;
+                runIndices.Clear();
+                lastValue = tempNetworkBlockPoints[i].y;
                 points = 1;
-                tempRemoveIndicesHorizontal.Add(i);
+                runIndices.Add(i);
             }
 
-            if (Mathf.Approximately(points + clearedPoints.Count(p => Mathf.Approximately(p.y, lastXValue)), bounds.height / spacing))
+            if (Mathf.Approximately(points + clearedPoints.Count(p => Mathf.Approximately(p.y, lastValue)), bounds.height / spacing))
             {
-                removeIndicesHorizontal.AddRange(tempRemoveIndicesHorizontal);
-                wide++;
+                removeIndices.AddRange(runIndices);
+                linesCleared++;
             }
         }
-        num = 0;
-        foreach (int i in removeIndicesHorizontal)
+        removed = 0;
+        foreach (int i in removeIndices)
         {
-            Destroy(blocks[i - num]);
-            blocks.RemoveAt(i - num);
-            tempNetworkBlockPoints.RemoveAt(i - num);
-            num++;
+            Destroy(blocks[i - removed]);
+            blocks.RemoveAt(i - removed);
+            tempNetworkBlockPoints.RemoveAt(i - removed);
+            removed++;
         }
-        removeIndicesHorizontal.Clear();
-        tempRemoveIndicesHorizontal.Clear();
+        removeIndices.Clear();
+        runIndices.Clear();
 
-        // Holds the cell count before clearing, not a line count; a drop in the count means
-        // something was cleared.
-        linesDestroyed = networkBlockPoints.Count;
+        // A drop in the cell count means something was cleared.
+        cellCountBefore = networkBlockPoints.Count;
         Debug.Log($"{networkBlockPoints.Count - tempNetworkBlockPoints.Count} blocks destroyed");
         networkBlockPoints.Clear();
         foreach (Vector3 point in tempNetworkBlockPoints)
@@ -312,7 +311,7 @@ public class GameArea : NetworkBehaviour
             networkBlockPoints.Add(point);
         }
 
-        if(linesDestroyed > networkBlockPoints.Count)
+        if(cellCountBefore > networkBlockPoints.Count)
         {
             if(combo.Value < 10)
             {
@@ -322,7 +321,7 @@ public class GameArea : NetworkBehaviour
             comboLife.Value = comboLifeMax.Value;
             // The bonus grows with combo and line count: combo 1, one line gives round(1.1*15) =
             // 17.
-            score.Value += Mathf.RoundToInt((combo.Value * 1.1f) * (Mathf.Pow(wide, 1.125f) * 15f));
+            score.Value += Mathf.RoundToInt((combo.Value * 1.1f) * (Mathf.Pow(linesCleared, 1.125f) * 15f));
         }
         else
         {
