@@ -35,12 +35,11 @@ public class Block : MonoBehaviour
     {
         foreach (Vector3 point in points)
         {
-            Vector2 spawnPoint = point;
             GameObject child = Instantiate(block, transform);
             if (child != null)
             {
                 child.transform.SetParent(this.transform);
-                child.transform.localPosition = spawnPoint * spacing;
+                child.transform.localPosition = point * spacing;
                 child.transform.localScale = new Vector3(scale, scale, scale);
 
                 SpriteRenderer sr = child.GetComponent<SpriteRenderer>();

@@ -92,7 +92,7 @@ public class GameArea : NetworkBehaviour
     void Start()
     {
         placedBlockHolder = GameObject.Find("PlacedBlockHolder").transform;
-        placedBlockHolder.transform.position = Vector3.zero;
+        placedBlockHolder.position = Vector3.zero;
         placedBlockHolder.localScale = new Vector3(scale, scale, scale);
         bounds = GetQuad(GameObject.Find("Grid").GetComponent<LineRenderer>());
         scoreText = GameObject.Find("Score").GetComponent<TextMeshProUGUI>();
